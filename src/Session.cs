@@ -175,7 +175,7 @@ namespace Norbenor.Transfer
         /// <summary>Job Order</summary>
         protected internal JobOrder _order;
 
-        /// <summary>Start time</summary>
+        /// <summary>Start time, in milliseconds since the system started (System.Environment.TickCount)</summary>
         private int _startTime;
 
         //Debugging
@@ -231,9 +231,7 @@ namespace Norbenor.Transfer
             _order = order;
             id = jobId;
             debugEnabled = debug;
-            // DateTime.Now.Millisecond is only the millisecond part of the current second (0 to
-            // 999), not a full timestamp.
-            _startTime = DateTime.Now.Millisecond;
+            _startTime = System.Environment.TickCount;
         }
 
         /// <summary>
@@ -242,7 +240,7 @@ namespace Norbenor.Transfer
         /// <param name="debug"></param>
         protected Session(bool debug)
         {
-            _startTime = DateTime.Now.Millisecond;
+            _startTime = System.Environment.TickCount;
             debugEnabled = debug;
         }
 
@@ -597,9 +595,8 @@ namespace Norbenor.Transfer
         /// <summary>Gets the total elapsed time in milliseconds.</summary>
         public long getTotalElapsedMs()
         {
-            // This returns ElapsedUsec, the microsecond value from the client's messages, without
-            // converting it to milliseconds.
-            return Convert.ToInt64(ElapsedUsec);
+            // ElapsedUsec is the microsecond value from the client's messages.
+            return Convert.ToInt64(ElapsedUsec / 1000);
         }
 
         /// <summary>Gets the total lost bytes.</summary>
