@@ -1395,6 +1395,9 @@ namespace Norbenor.Transfer
                 case "TransfersAttempted":
                     transfersAttempted = int.Parse(value);
                     break;
+                case "TransfersFailed":
+                    transfersFailed = int.Parse(value);
+                    break;
                 case "TransfersPassed":
                     transfersPassed = int.Parse(value);
                     break;
