@@ -40,7 +40,10 @@ namespace Norbenor.Transfer
             List<FileTransferSession> sessions = new List<FileTransferSession>();
             for (int i = 1; i <= nbProcesses; i++)
             {
-                FileTransferSession session = new FileTransferSession(order, listener, Guid.NewGuid().ToString(), debugEnabled);
+                // With several processes each session has its own copy of the order, so that the
+                // file list that one session's cleanup deletes is not another client's.
+                JobOrder sessionOrder = nbProcesses == 1 ? order : new JobOrder(order.getSource().copy(), order.getDestination(), order.getXferParams());
+                FileTransferSession session = new FileTransferSession(sessionOrder, listener, Guid.NewGuid().ToString(), debugEnabled);
                 session.setXferId(xferId);
                 session.setProcessIndex(i);
                 session.setNbProcesses(nbProcesses);

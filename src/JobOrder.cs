@@ -36,6 +36,12 @@ namespace Norbenor.Transfer
         {
             this.paths = new List<string>(paths);
         }
+
+        /// <summary>Gets a copy of this location, with its own TempFileName</summary>
+        internal FileLocation copy()
+        {
+            return (FileLocation)MemberwiseClone();
+        }
     }
 
     /// <summary>Paths on this machine</summary>
