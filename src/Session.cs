@@ -283,7 +283,10 @@ namespace Norbenor.Transfer
                 message.addField("MinRate", minimumRate.ToString());
                 string policyString = PolicyHelper.getMgmtValue(policy);
                 message.addField("Adaptive", policyString);
-                sendMgmtMessage(message.constructMessage());
+                if (!sendMgmtMessage(message.constructMessage()))
+                {
+                    throw new FaspManagerException("Rate Change Failed: the message could not be sent");
+                }
             }
             else
             {
@@ -367,7 +370,10 @@ namespace Norbenor.Transfer
                 {
                     message.setType("CANCEL");
                 }
-                sendMgmtMessage(message.constructMessage());
+                if (!sendMgmtMessage(message.constructMessage()))
+                {
+                    throw new FaspManagerException("The message could not be sent to the client.");
+                }
             }
             else
             {
@@ -392,15 +398,17 @@ namespace Norbenor.Transfer
                 FaspMessage message = new FaspMessage(id);
                 message.setType("DONE");
                 message.addField("Operation", "Linger");
-                sendMgmtMessage(message.constructMessage());
+                if (!sendMgmtMessage(message.constructMessage()))
+                {
+                    throw new FaspManagerException("The message could not be sent to the client.");
+                }
             }
             else
             {
                 throw new FaspManagerException("The channel has not been connected. It is too early to stop the job.");
             }
 
-            // The lock is set after DONE/Linger has been handed to the socket, whether or not the
-            // send succeeded.
+            // The lock is set once DONE/Linger has been sent.
             persistentSessionLocked = true;
         }
 
@@ -506,9 +514,8 @@ namespace Norbenor.Transfer
 
             try
             {
-                // Socket and disposal failures are logged and turned into a false return. Callers
-                // in this file ignore that result, so a failed rate change or cancel is not
-                // reported to them.
+                // Socket and disposal failures are logged and turned into a false return, on which
+                // the callers in this file throw FaspManagerException.
                 writeSocket.Send(byData);
 
             }
@@ -693,7 +700,10 @@ namespace Norbenor.Transfer
                     message.addField("FileBytes", startEndBytePair);
                 }
 
-                sendMgmtMessage(message.constructMessage());
+                if (!sendMgmtMessage(message.constructMessage()))
+                {
+                    throw new FaspManagerException("The message could not be sent to the client.");
+                }
             }
             else
             {
@@ -1006,10 +1016,8 @@ namespace Norbenor.Transfer
             //Session Level event, assoc flags must be null
             for (int i = 0; i < transferListeners.Count; i++)
             {
-                // Every entry is cast to FileTransferListener. A listener of another
-                // TransferListener type added through addListener would throw InvalidCastException
-                // here.
-                var listener = (FileTransferListener)transferListeners[i];
+                // A listener of another TransferListener type added through addListener is skipped.
+                var listener = transferListeners[i] as FileTransferListener;
                 if(listener!=null)
                     listener.fileSessionEvent(evnt, sessionStats.Clone(),
                         currentFileStats == null ? null : currentFileStats.Clone());
@@ -1034,9 +1042,8 @@ namespace Norbenor.Transfer
         /// <returns>A <see cref="FileStats">System.String</see> </returns>
         public FileStats getCurrentFileStats()
         {
-            // Throws NullReferenceException before any file message has been received;
-            // getCurrentFile returns null in that case instead.
-            return currentFileStats.Clone();
+            // Null before any file message has been received, as with getCurrentFile.
+            return currentFileStats == null ? null : currentFileStats.Clone();
         }
 
         /// <summary>Processes the raw management message string</summary>
@@ -1552,10 +1559,11 @@ namespace Norbenor.Transfer
                 var activeFileStats = (FileStats)_fileStatsList[tempFileStats.name];
                 //This is a message containing file update(STATS or STOP or ERROR)
                 activeFileStats.name = tempFileStats.name;
-                // The error code and state are always overwritten. Byte counts are only
-                // overwritten when non-zero, so a later message that omits them keeps the earlier
-                // values. A real value of zero cannot replace a non-zero one.
+                // The error code, its description and the state are always overwritten. Byte counts
+                // are only overwritten when non-zero, so a later message that omits them keeps the
+                // earlier values. A real value of zero cannot replace a non-zero one.
                 activeFileStats.errCode = tempFileStats.errCode;
+                activeFileStats.errDescription = tempFileStats.errDescription;
                 activeFileStats.state = tempFileStats.state;
                 if (tempFileStats.contiguousBytes != 0) activeFileStats.contiguousBytes = tempFileStats.contiguousBytes;
                 if (tempFileStats.sizeBytes != 0) activeFileStats.sizeBytes = tempFileStats.sizeBytes;
@@ -1689,21 +1697,28 @@ namespace Norbenor.Transfer
         private void WaitForCleanup()
         {
             // Runs on its own thread and blocks until the client process exits. The temp file is
-            // deleted whether the transfer succeeded or not.
+            // deleted whether the transfer succeeded or not. Standard error is read while the
+            // process runs, so that it cannot block on a full pipe.
+            var standardError = _ascp.StandardError.ReadToEndAsync();
             _ascp.WaitForExit();
             File.Delete(_tempFileName);
             // A zero exit code raises no event here; normal completion is reported through the
             // DONE management message.
             if (_ascp.ExitCode != 0)
             {
+                // A session that is already FAILED has raised SESSION_ERROR for the client's ERROR
+                // message.
+                bool reported = _session.state == SessionState.FAILED;
                 _session.errNum = _ascp.ExitCode;
-                // Standard error is read only after exit. If the process writes a lot to standard
-                // error, it can block on a full pipe before it exits.
-                _session.errDescription = _ascp.StandardError.ReadToEnd();
+                _session.errDescription = standardError.Result;
                 _session.state = SessionState.FAILED;
                 Logger.Log(TraceEventType.Error, "ascp process exited with error: " + _session.errDescription + " (Exit value: " + _session.errNum + ")");
-                _session.handleAscpCrash();
+                if (!reported)
+                {
+                    _session.handleAscpCrash();
+                }
             }
+            _ascp.Dispose();
         }
     }
 }

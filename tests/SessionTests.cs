@@ -56,16 +56,17 @@ namespace Norbenor.Transfer.Tests
         [Fact]
         public void codeAndDescriptionGoToTheFileInFileErrorAndToTheSessionInError()
         {
+            session.processReadData("FASPMGR 2\nType: STATS\nFile: /a\nSize: 10\n\n");
             session.processReadData("FASPMGR 2\nType: FILEERROR\nFile: /a\nCode: 2\nDescription: gone\n\n");
             session.processReadData("FASPMGR 2\nType: ERROR\nCode: 5\nDescription: denied\n\n");
 
-            var fileError = recorder.events[0];
+            var fileError = recorder.events[1];
             Assert.Equal(TransferEvent.FILE_ERROR, fileError.evnt);
             Assert.Equal(FileState.FAILED, fileError.file.state);
             Assert.Equal(2, fileError.file.errCode);
             Assert.Equal("gone", fileError.file.errDescription);
             Assert.Equal(0, fileError.stats.ErrorCode);
-            var error = recorder.events[1];
+            var error = recorder.events[2];
             Assert.Equal(TransferEvent.SESSION_ERROR, error.evnt);
             Assert.Equal(SessionState.FAILED, error.stats.State);
             Assert.Equal(5, error.stats.ErrorCode);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Norbenor.Transfer.Tests
@@ -88,17 +89,23 @@ namespace Norbenor.Transfer.Tests
         [Fact]
         public void missingSourceFailsItsFile()
         {
-            string missing = Path.Combine(dir, "missing.bin");
-            start(upload(new XferParams(), missing));
+            // The client writes a line to standard error for each file, more than a pipe holds.
+            string[] missing = Enumerable.Range(0, 2000).Select(i => Path.Combine(dir, "missing-" + i + ".bin")).ToArray();
+            JobOrder order = upload(new XferParams(), missing);
+            start(order);
 
             FileStats file = recorder.waitFor(TransferEvent.FILE_ERROR).file;
-            Assert.Equal(missing, file.name);
+            Assert.Equal(missing[0], file.name);
             Assert.Equal(2, file.errCode);
-            Assert.Contains("missing.bin", file.errDescription);
+            Assert.Contains("missing-0.bin", file.errDescription);
             SessionStats stats = recorder.waitFor(TransferEvent.SESSION_ERROR).stats;
-            Assert.Equal(1UL, stats.FilesFailed);
-            Assert.Equal(1, stats.TransfersFailed);
+            Assert.Equal(2000UL, stats.FilesFailed);
+            Assert.Equal(2000, stats.TransfersFailed);
             Assert.Equal(0, stats.TransfersPassed);
+            // The client's exit after its ERROR message raises no second SESSION_ERROR.
+            Recorder.waitUntil(() => !File.Exists(order.getSource().TempFileName));
+            Thread.Sleep(500);
+            Assert.Single(recorder.of(TransferEvent.SESSION_ERROR));
         }
 
         [Fact]

@@ -211,6 +211,7 @@ namespace Norbenor.Transfer.Stubs
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 failed++;
+                Console.Error.WriteLine(e.Message);
                 sendMessage("FILEERROR", "File", item.source, "Code", ERR_SOURCE, "Description", e.Message);
             }
         }
