@@ -1067,7 +1067,7 @@ namespace Norbenor.Transfer
             // processes one STATS message and keeps "Type: ST" buffered.
             while (msgBuffer.IndexOf("\n\n") != -1)
             {
-                endOfMsgIndex = msgBuffer.IndexOf("\n\n"); ;
+                endOfMsgIndex = msgBuffer.IndexOf("\n\n");
                 singleMessage = msgBuffer.Substring(0, endOfMsgIndex);
                 // Skips the two delimiter characters so the next search starts at the following
                 // message; leaving them would make IndexOf find the same delimiter again and loop
@@ -1108,7 +1108,6 @@ namespace Norbenor.Transfer
                     }
                     continue;
                 }
-                //FaspProcessor.MessageField
                 key = field.Substring(0, idx).Trim();
                 // The value starts two characters after the colon, which assumes a single space
                 // follows it. For "Rate: 1000" the value is "1000"; for "Rate:1000" the first
@@ -1165,7 +1164,7 @@ namespace Norbenor.Transfer
             }
         }
 
-        private void notifyListeners(string  currMsgType)
+        private void notifyListeners(string currMsgType)
         {
             TransferEvent evnt;
             switch (currMsgType)
