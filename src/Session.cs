@@ -281,8 +281,7 @@ namespace Norbenor.Transfer
                 message.setType("RATE");
                 message.addField("Rate", targetRate.ToString());
                 message.addField("MinRate", minimumRate.ToString());
-                string policyString = PolicyHelper.getMgmtValue(policy);
-                message.addField("Adaptive", policyString);
+                message.addField("Adaptive", PolicyHelper.getMgmtValue(policy));
                 if (!sendMgmtMessage(message.constructMessage()))
                 {
                     throw new FaspManagerException("Rate Change Failed: the message could not be sent");
