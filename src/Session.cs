@@ -296,14 +296,14 @@ namespace Norbenor.Transfer
         /// <summary>
         /// Adds a TransferListener
         /// </summary>
-        /// <param name="listener">The {@link TransferListener}</param>
+        /// <param name="listener">The <see cref="TransferListener"/></param>
         public void addListener(TransferListener listener)
         {
             _listenersList.Add(listener);
         }
 
         /// <summary>
-        /// Removes a {@link TransferListener}
+        /// Removes a <see cref="TransferListener"/>
         /// </summary>
         /// <param name="listener"></param>
         public void removeListener(TransferListener listener)
@@ -427,7 +427,7 @@ namespace Norbenor.Transfer
         /// Gets the Id of the transfer session. This is used with ///
         /// the cancel and start methods of the FaspManager class ///
         ////////////////////////////////////////////////////////////////
-        /// <returns>A <see cref="System.String">System.String</see> </returns>
+        /// <returns>A <see cref="System.Guid">System.Guid</see> </returns>
         public Guid getXferId()
         {
             return xferId;
@@ -504,7 +504,7 @@ namespace Norbenor.Transfer
 
         /// <summary>Sends the management message to Ascp and formats the message based on FASP management message protocol.</summary>
         /// <param name="msg">A <see cref="System.String">management message</see> to send over the management port to the ascp process.</param>
-        /// <returns>A <see cref="System.String"> Formatted management message</see></returns>
+        /// <returns>true if the message was sent, false if sending failed</returns>
         protected virtual bool sendMgmtMessage(string msg)
         {
             // Encoding is strict UTF-8 without a byte order mark; a string with invalid surrogates
@@ -529,7 +529,7 @@ namespace Norbenor.Transfer
                 return false;
             }
             return true;
-        } // sendMessageSocket
+        } // sendMgmtMessage
 
         /// <summary>Gets the bandwidth cap.</summary>
         public ulong getBandwidthCapKbps()
@@ -746,7 +746,7 @@ namespace Norbenor.Transfer
         /// <summary>Current FileStats object(for file being transferred)</summary>
         private FileStats currentFileStats;
 
-        /// <summary>The {@link MsgType}</summary>
+        /// <summary>The Type of the management message being processed</summary>
         private string currMsgType;
 
         /// <summary>Remote host destination path</summary>
@@ -761,7 +761,7 @@ namespace Norbenor.Transfer
 
         //Backreference to parent FM - for doing cleanup on session complete
 
-        /// <summary>_fm</summary>
+        /// <summary>The FaspManager owning this session</summary>
         private FaspManager _fm;
 
         #region Constructors
@@ -779,8 +779,8 @@ namespace Norbenor.Transfer
         ////////////////////////////////////////////////////////////////////
         /// Creates the File Transfer Session object.		         ///
         ////////////////////////////////////////////////////////////////////
-        /// <param name="order">The <see cref="Order"> Order</see>.</param>
-        /// <param name="listener">The {@link TransferListener}.</param>
+        /// <param name="order">The <see cref="JobOrder"> Order</see>.</param>
+        /// <param name="listener">The <see cref="FileTransferListener"/>.</param>
         public FileTransferSession(JobOrder order, FileTransferListener listener, string jobId, bool debugEnabled) : base(order, jobId, debugEnabled)
         {
             if (listener != null)
@@ -1038,7 +1038,7 @@ namespace Norbenor.Transfer
         ////////////////////////////////////////////////////////////////////
         /// Get FileStats object for the file being transferred       ///
         ////////////////////////////////////////////////////////////////////
-        /// <returns>A <see cref="FileStats">System.String</see> </returns>
+        /// <returns>A <see cref="FileStats">FileStats</see> </returns>
         public FileStats getCurrentFileStats()
         {
             // Null before any file message has been received, as with getCurrentFile.
