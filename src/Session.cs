@@ -733,7 +733,7 @@ namespace Norbenor.Transfer
     {
         //State of the parser
 
-        /// <summary>Currently parsed  file in context</summary>
+        /// <summary>Whether the message being processed names a file not seen before</summary>
         private bool _newFileObserved;
         /// <summary>Table of all the files from last session</summary>
         private Hashtable _fileStatsList = new Hashtable();
